@@ -1,0 +1,10 @@
+namespace cer_component.views
+{
+    public partial class NoticeWindow : System.Windows.Window
+    {
+        public NoticeWindow()
+        {
+            InitializeComponent();
+        }
+    }
+}
