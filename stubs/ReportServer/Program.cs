@@ -48,12 +48,12 @@ namespace ReportServer
                         }
                         else
                         {
-                            string report = Path.Combine(folder.FullName, (count + 1).ToString());
+                            // A report that can't be read keeps its number too.
+                            string report = Path.Combine(folder.FullName, (++count).ToString());
                             using (var zip = new ZipArchive(context.Request.InputStream))
                             {
                                 zip.ExtractToDirectory(report);
                             }
-                            ++count;
                             Answer(context.Response, count, XElement.Load(Path.Combine(report, "ReportInfo.xml")), solutions);
                         }
                     }
