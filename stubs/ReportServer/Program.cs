@@ -26,7 +26,7 @@ namespace ReportServer
         /// Listens from the time it returns and answers each request in turn on a thread of its
         /// own.
         /// </summary>
-        public static HttpListener Start(string[] args)
+        public static void Start(string[] args)
         {
             var solutions = XElement.Load(args[1]).Elements("Solution").ToList();
             var folder = Directory.CreateDirectory(args.Length > 2 ? args[2] : Path.Combine(Path.GetTempPath(), "ReportServer"));
@@ -66,7 +66,6 @@ namespace ReportServer
                     context.Response.Close();
                 }
             }) { IsBackground = true }.Start();
-            return listener;
         }
 
         // The first solution whose module, and code where it gives one, are the crash's.
