@@ -149,6 +149,26 @@ namespace cer_component.tests
         }
 
         [Fact]
+        public void AReportWhosePreparationFailsIsNotSentAndEndsTheLoading()
+        {
+            var process = new Process(Report.Describe());
+            var edit = new EditViewModel(process);
+            var result = new ResultViewModel(process);
+            bool sent = false;
+            process.PropertyChanged += (sender, e) => sent |= ProcessEvents.BeginSend == e.PropertyName;
+            var ended = new ManualResetEventSlim();
+            edit.EventRaised += (sender, type) => { if (BaseViewModel.EventType.EndLoading == type) ended.Set(); };
+
+            // A line break pasted from a word processor is a vertical tab, which the report's XML can't hold.
+            edit.UserComments = "first\vsecond";
+            edit.SendCommand.Execute(null);
+
+            Assert.True(ended.Wait(TimeSpan.FromSeconds(30)));
+            Assert.False(sent);
+            Assert.True(result.FailedSend);
+        }
+
+        [Fact]
         public void AServerThatCannotBeReachedIsANetworkError()
         {
             var result = Send("http://127.0.0.1:" + FreePort() + "/report");

@@ -84,6 +84,7 @@ namespace cer_component.viewmodels
         }
 
         private string m_reportDetails = "";
+        private readonly object m_reportDetailsLock = new object();
         public string ReportDetails
         {
             get { return m_reportDetails; }
@@ -110,7 +111,7 @@ namespace cer_component.viewmodels
         /// </summary>
         public void RefreshReportDetails()
         {
-            lock (m_reportDetails)
+            lock (m_reportDetailsLock)
             {
                 var entries = new List<KVString>();
                 entries.Add(new KVString(cer_component.strings.TranslationSource.Instance["Text_DetailsView_DumpInfo_DateTime"], m_dateTime));

@@ -126,6 +126,13 @@ namespace cer_component.viewmodels
                 }, m_cancalSource.Token).ContinueWith(t =>
                 {
                     if (t.IsCanceled) return;
+                    // A report whose preparation failed isn't sent: the loading ends on the failed
+                    // result.
+                    if (t.IsFaulted)
+                    {
+                        RaiseEvent(BaseViewModel.EventType.EndLoading);
+                        return;
+                    }
                     // The callback lets SendReport poll for cancellation while it runs.
                     m_process.SendReport(() => m_cancalSource.IsCancellationRequested);
                 });

@@ -9,7 +9,7 @@ namespace cer_component.views
 {
     /// <summary>
     /// Image that plays an animated GIF by swapping Source through a keyframe animation. Each
-    /// keyframe is a full bitmap: the frame drawn over every earlier composed frame.
+    /// keyframe is a full bitmap: the frame drawn over what the earlier frames' disposal leaves.
     /// </summary>
     public class Ring : Image
     {
@@ -48,8 +48,13 @@ namespace cer_component.views
                     // GIF delays count hundredths of a second. A frame without a delay tag waits
                     // the default 100 ms.
                     time += frameInfo.Delay;
-                    previousFrame = image2;
-                    previousFrameInfo = frameInfo;
+                    // A frame restored to the previous one leaves the next frame the canvas it was
+                    // drawn on.
+                    if ( frameInfo.Method != FrameInfo.DisposalMethod.RestorePrevious )
+                    {
+                        previousFrame = image2;
+                        previousFrameInfo = frameInfo;
+                    }
                 }
                 // One cycle lasts the sum of all delays, e.g. three frames of 100 ms give 300 ms.
                 m_animation.Duration = time;
@@ -121,7 +126,8 @@ namespace cer_component.views
 
         /// <summary>
         /// Builds one full-size frame: the previous composed frame stretched over the whole canvas,
-        /// then the raw frame at its own offset and size.
+        /// less its own area where it is restored to the background, then the raw frame at its own
+        /// offset and size.
         /// </summary>
         private static BitmapSource MakeFrame( BitmapSource fullImage, 
                                                BitmapSource rawFrame, 
@@ -133,11 +139,19 @@ namespace cer_component.views
             using ( DrawingContext context = group.RenderOpen() )
             {
                 // The first frame has nothing underneath. Later frames keep the previous pixels
-                // wherever they do not draw.
+                // wherever they do not draw, except the area of a previous frame restored to the
+                // (transparent) background.
                 if ( previousFrame != null )
                 {
                     Rect rectangle = new Rect(0.0, 0.0, (double) fullImage.PixelWidth, (double) fullImage.PixelHeight);
+                    Geometry clip = new RectangleGeometry(rectangle);
+                    if ( previousFrameInfo.Method == FrameInfo.DisposalMethod.RestoreBackground )
+                    {
+                        clip = new CombinedGeometry(GeometryCombineMode.Exclude, clip, new RectangleGeometry(previousFrameInfo.Rect));
+                    }
+                    context.PushClip(clip);
                     context.DrawImage(previousFrame, rectangle);
+                    context.Pop();
                 }
                 context.DrawImage(rawFrame, frameInfo.Rect);
             }
