@@ -27,23 +27,23 @@ namespace cer_component.views
                 if ( null != m_gifDecoder ) return;
                 // Loaded separately so that the full image size and DPI set the canvas for every
                 // composed frame.
-                var image = new BitmapImage(value);
+                var fullImage = new BitmapImage(value);
                 m_gifDecoder = new GifBitmapDecoder( value, 
                                                      BitmapCreateOptions.PreservePixelFormat, 
-                                                     System.Windows.Media.Imaging.BitmapCacheOption.Default);
+                                                     BitmapCacheOption.Default);
                 m_animation = new ObjectAnimationUsingKeyFrames();
                 TimeSpan time = TimeSpan.Zero;
-                System.Windows.Media.Imaging.BitmapSource previousFrame = null;
+                BitmapSource previousFrame = null;
                 FrameInfo previousFrameInfo = null;
                 foreach ( var frame in m_gifDecoder.Frames )
                 {
                     FrameInfo frameInfo = FrameInfo.Get(frame);
-                    System.Windows.Media.Imaging.BitmapSource image2 = MakeFrame( image, 
-                                                                                   frame, 
-                                                                                   frameInfo, 
-                                                                                   previousFrame, 
-                                                                                   previousFrameInfo);
-                    DiscreteObjectKeyFrame keyFrame = new DiscreteObjectKeyFrame(image2, time);
+                    BitmapSource composedFrame = MakeFrame( fullImage, 
+                                                            frame, 
+                                                            frameInfo, 
+                                                            previousFrame, 
+                                                            previousFrameInfo);
+                    DiscreteObjectKeyFrame keyFrame = new DiscreteObjectKeyFrame(composedFrame, time);
                     m_animation.KeyFrames.Add(keyFrame);
                     // GIF delays count hundredths of a second. A frame without a delay tag waits
                     // the default 100 ms.
@@ -52,7 +52,7 @@ namespace cer_component.views
                     // drawn on.
                     if ( frameInfo.Method != FrameInfo.DisposalMethod.RestorePrevious )
                     {
-                        previousFrame = image2;
+                        previousFrame = composedFrame;
                         previousFrameInfo = frameInfo;
                     }
                 }
@@ -117,11 +117,9 @@ namespace cer_component.views
         {
             Ring ring = obj as Ring;
             if (null == ring) return;
-            bool isRunning;
             // Non-bool values leave the animation state unchanged.
-            if ( args.NewValue is bool ) isRunning = ( bool ) args.NewValue;
-            else return;
-            ring.IsRunning = isRunning;
+            if ( !( args.NewValue is bool ) ) return;
+            ring.IsRunning = ( bool ) args.NewValue;
         }
 
         /// <summary>
@@ -135,15 +133,15 @@ namespace cer_component.views
                                                BitmapSource previousFrame, 
                                                FrameInfo previousFrameInfo )
         {
-            var group = new DrawingVisual();
-            using ( DrawingContext context = group.RenderOpen() )
+            var visual = new DrawingVisual();
+            using ( DrawingContext context = visual.RenderOpen() )
             {
                 // The first frame has nothing underneath. Later frames keep the previous pixels
                 // wherever they do not draw, except the area of a previous frame restored to the
                 // (transparent) background.
                 if ( previousFrame != null )
                 {
-                    Rect rectangle = new Rect(0.0, 0.0, (double) fullImage.PixelWidth, (double) fullImage.PixelHeight);
+                    Rect rectangle = new Rect(0.0, 0.0, fullImage.PixelWidth, fullImage.PixelHeight);
                     Geometry clip = new RectangleGeometry(rectangle);
                     if ( previousFrameInfo.Method == FrameInfo.DisposalMethod.RestoreBackground )
                     {
@@ -156,12 +154,12 @@ namespace cer_component.views
                 context.DrawImage(rawFrame, frameInfo.Rect);
             }
 
-            System.Windows.Media.Imaging.RenderTargetBitmap bitmap = new System.Windows.Media.Imaging.RenderTargetBitmap(fullImage.PixelWidth, 
-                                                                                 fullImage.PixelHeight,
-                                                                                 fullImage.DpiX,
-                                                                                 fullImage.DpiY, 
-                                                                                 PixelFormats.Pbgra32);
-            bitmap.Render(group);
+            RenderTargetBitmap bitmap = new RenderTargetBitmap(fullImage.PixelWidth, 
+                                                               fullImage.PixelHeight,
+                                                               fullImage.DpiX,
+                                                               fullImage.DpiY, 
+                                                               PixelFormats.Pbgra32);
+            bitmap.Render(visual);
             return bitmap;
         }
 
@@ -204,20 +202,20 @@ namespace cer_component.views
                     BitmapMetadata metadata = frame.Metadata as BitmapMetadata;
                     if (metadata != null)
                     {
-                        ushort? query1 = GetQueryOrNull<ushort>(metadata, "/grctlext/Delay");
+                        ushort? delay = GetQueryOrNull<ushort>(metadata, "/grctlext/Delay");
                         // The delay is stored in hundredths of a second, e.g. 5 becomes 50 ms.
-                        if (query1.HasValue) frameInfo.Delay = TimeSpan.FromMilliseconds(10 * query1.Value);
-                        byte? query2 = GetQueryOrNull<byte>(metadata, "/grctlext/Disposal");
+                        if (delay.HasValue) frameInfo.Delay = TimeSpan.FromMilliseconds(10 * delay.Value);
+                        byte? disposal = GetQueryOrNull<byte>(metadata, "/grctlext/Disposal");
                         // The byte is cast directly, so codes above 3 give unnamed enum values.
-                        if (query2.HasValue) frameInfo.Method = (DisposalMethod)query2.Value;
-                        ushort? query3 = GetQueryOrNull<ushort>(metadata, "/imgdesc/Width");
-                        if (query3.HasValue) frameInfo.Width = (double)query3.Value;
-                        ushort? query4 = GetQueryOrNull<ushort>(metadata, "/imgdesc/Height");
-                        if (query4.HasValue) frameInfo.Height = (double)query4.Value;
-                        ushort? query5 = GetQueryOrNull<ushort>(metadata, "/imgdesc/Left");
-                        if (query5.HasValue) frameInfo.Left = (double)query5.Value;
-                        ushort? query6 = GetQueryOrNull<ushort>(metadata, "/imgdesc/Top");
-                        if (query6.HasValue) frameInfo.Top = (double)query6.Value;
+                        if (disposal.HasValue) frameInfo.Method = (DisposalMethod)disposal.Value;
+                        ushort? width = GetQueryOrNull<ushort>(metadata, "/imgdesc/Width");
+                        if (width.HasValue) frameInfo.Width = width.Value;
+                        ushort? height = GetQueryOrNull<ushort>(metadata, "/imgdesc/Height");
+                        if (height.HasValue) frameInfo.Height = height.Value;
+                        ushort? left = GetQueryOrNull<ushort>(metadata, "/imgdesc/Left");
+                        if (left.HasValue) frameInfo.Left = left.Value;
+                        ushort? top = GetQueryOrNull<ushort>(metadata, "/imgdesc/Top");
+                        if (top.HasValue) frameInfo.Top = top.Value;
                     }
                 }
                 catch (NotSupportedException)
@@ -248,9 +246,9 @@ namespace cer_component.views
             {
                 object obj = metadata.GetQuery(query);
                 if (obj != null)
-                    return new T?((T)obj);
+                    return (T)obj;
             }
-            return new T?();
+            return null;
         }
     }
 }
