@@ -24,9 +24,7 @@ namespace cer_component.viewmodels
             IsPreparingData = true;
             // Captures the time this view model is created. The format gives local time with its
             // UTC offset, e.g. +02:00.
-            var now = DateTime.Now;
-            now = now.ToLocalTime();
-            m_dateTime = now.ToString("yyyy-MM-dd HH:mm:ss zzz");
+            m_dateTime = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss zzz");
         }
 
         private void Process_PropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -149,9 +147,9 @@ namespace cer_component.viewmodels
                         string typeName = info.ManagedException.TypeName??"";
                         entries.Add(new KVString(cer_component.strings.TranslationSource.Instance["Text_DetailsView_DumpInfo_ManagedType"], typeName));
 
-                        var addr2 = info.ManagedException.Address;
+                        var managedAddress = info.ManagedException.Address;
                         entries.Add(new KVString(cer_component.strings.TranslationSource.Instance["Text_DetailsView_DumpInfo_ManagedAddress"],
-                                                 Environment.Is64BitProcess ? string.Format("0x{0:x16}", addr2) : string.Format("0x{0:x8}", addr2)));
+                                                 Environment.Is64BitProcess ? string.Format("0x{0:x16}", managedAddress) : string.Format("0x{0:x8}", managedAddress)));
                     }
                     // True once dump info exists, false when there is none.
                     IsPreparingReportDetails = true;

@@ -15,9 +15,9 @@ namespace cer_component.viewmodels
     public class EditViewModel : BaseViewModel
     {
         private readonly Process m_process;
-        private readonly CancellationTokenSource m_cancalSource = new CancellationTokenSource();
+        private readonly CancellationTokenSource m_cancelSource = new CancellationTokenSource();
         private Task m_prepareDetailsTask;
-        private Task m_SendReportTask;
+        private Task m_sendReportTask;
         private const int CommentMaxLength = 4000;
 
         public EditViewModel(Process process)
@@ -41,11 +41,11 @@ namespace cer_component.viewmodels
         {
             lock (this)
             {
-                var raw_solution = m_process.GetReportSolution();
-                if (raw_solution != null)
+                var solution = m_process.GetReportSolution();
+                if (solution != null)
                 {
-                    Process.LogInfo("show up in-client roundtrip '" + raw_solution.SolutionName + "' in UI");
-                    SolutionViewModel = new SolutionContentViewModel(raw_solution);
+                    Process.LogInfo("show up in-client roundtrip '" + solution.SolutionName + "' in UI");
+                    SolutionViewModel = new SolutionContentViewModel(solution);
                 }
                 else
                 {
@@ -59,14 +59,14 @@ namespace cer_component.viewmodels
         {
             // Cancels first so a running send can stop early, then blocks until both tasks end.
             // Wait rethrows task failures inside an AggregateException.
-            m_cancalSource.Cancel();
+            m_cancelSource.Cancel();
             if (m_prepareDetailsTask != null)
             {
                 m_prepareDetailsTask.Wait();
             }
-            if (m_SendReportTask != null)
+            if (m_sendReportTask != null)
             {
-                m_SendReportTask.Wait();
+                m_sendReportTask.Wait();
             }
         }
 
@@ -119,11 +119,11 @@ namespace cer_component.viewmodels
 
             // If cancellation comes before the task starts, it ends as cancelled and the
             // continuation sends nothing.
-            m_SendReportTask = Task.Run(() =>
+            m_sendReportTask = Task.Run(() =>
                 {
                     RaiseEvent(BaseViewModel.EventType.RunSend);
                     m_process.PrepareReport();
-                }, m_cancalSource.Token).ContinueWith(t =>
+                }, m_cancelSource.Token).ContinueWith(t =>
                 {
                     if (t.IsCanceled) return;
                     // A report whose preparation failed isn't sent: the loading ends on the failed
@@ -134,7 +134,7 @@ namespace cer_component.viewmodels
                         return;
                     }
                     // The callback lets SendReport poll for cancellation while it runs.
-                    m_process.SendReport(() => m_cancalSource.IsCancellationRequested);
+                    m_process.SendReport(() => m_cancelSource.IsCancellationRequested);
                 });
         }
 
